@@ -57,7 +57,7 @@ namespace SonicSharp
         /// A length mismatch is only written to stderr. The loop still runs over rhs, so a shorter
         /// lhs throws IndexOutOfRangeException.
         /// </summary>
-        public static double[] MultiplyC(double[] rhs, double[] lhs)
+        public static double[] MultiplyC(this double[] rhs, double[] lhs)
         {
             if (rhs.Length != lhs.Length)
                 Console.Error.WriteLine("Arrays with different length");

@@ -90,7 +90,7 @@ namespace SonicSharp
         /// </summary>
         private double[] GenInitBuffer(double[] frequencyBins)
         {
-            var a440idx = frequencyBins.Select((x, i) => new e<double, int>(Math.Abs(x - 440), i)).OrderBy(x => x.v).First().ix;
+            var a440idx = frequencyBins.Select((x, i) => new { v = Math.Abs(x - 440), ix = i }).OrderBy(x => x.v).First().ix;
             var ret = new double[4 * sampleRate / StepSize * StepSize];
 
             for (int i = 0; i < sampleRate; i++)

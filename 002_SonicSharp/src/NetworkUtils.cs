@@ -67,9 +67,9 @@ namespace SonicSharp
                 // indices 1-2, counted from 1. For example "n053..." gives variant 3 and octIdx 4.
                 int net = fileName[3] - '0';
                 int octIdx = Convert.ToInt32(fileName.Substring(1, 2)) - 1;
-                // The bound allows 0..88, so the nets, netParams and netInputs arrays must have at
-                // least 89 entries.
-                if (octIdx < 0 || octIdx > 88) {
+                // The bound allows 0..87, one slot per key of the nets, netParams and netInputs
+                // arrays.
+                if (octIdx < 0 || octIdx > 87) {
                     throw new Exception("Some network files are missing. Please reinstall...");
                 }
                 nets[octIdx].Add(new FFNetwork(networkFile));
@@ -77,7 +77,7 @@ namespace SonicSharp
                 if (nets[octIdx].Last().krui_getNoOfInputUnits() == 0) {
                     throw new Exception("Could not load " + networkFile);
                 }
-                NetParameters netParameters = new NetParameters(func: func, divn: divn, minn: minn, scale: scale, shift: shift, norm: norm, minAvg: minAvg);
+                NetParameters netParameters = new NetParameters(f: func, di: divn, mi: minn, sc: scale, sh: shift, no: norm, m: minAvg);
                 netParameters.inSize = nets[octIdx].Last().krui_getNoOfInputUnits();
                 netParameters.tdnnDelay = nets[octIdx].Last().tdnnDelay;
                 // Integer division. The input vector is tdnnDelay copies of one frame, so inSize

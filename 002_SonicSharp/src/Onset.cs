@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using ConstantQ;
 using MathNet.Numerics.Statistics;
 
 namespace SonicSharp {
@@ -230,7 +229,7 @@ namespace SonicSharp {
 		/// Smooths every sample of the frame, and runs detection once per attackStep samples. It
 		/// reads erbFilter rows 19..87, so erbFilter needs at least 88 rows.
 		/// </summary>
-		internal bool CalcOnsets(int time, double[][] erbFilter, ConstantQ.ConstantQ cqt)
+		internal bool CalcOnsets(int time, double[][] erbFilter, ConstantQ cqt)
 		{
 		    int step = time%attackStep;
 			bool newOnset = false;
@@ -276,7 +275,7 @@ namespace SonicSharp {
 		/// Per-channel state machine. 0 means idle and integrating. 1 means fired and tracking the
 		/// peak. 2 or 3 means refractory until the state decays or the counter times out.
 		/// </summary>
-		protected virtual bool GetOnset(int time, ConstantQ.ConstantQ cqt)
+		protected virtual bool GetOnset(int time, ConstantQ cqt)
 		{
 			double timeInSec = (double) time/sampleRate;
 			int repeatsMax   = (int)(0.01 * attackStep + 0.5);
@@ -466,7 +465,7 @@ namespace SonicSharp {
 			tOns.OctAmps = erb20msLogMeanOctBuffer.Get(time.Value + 0.025);
 		}
 
-		private void FillOnsetAmplitudes(double timeInSec, ConstantQ.ConstantQ cqt) {
+		private void FillOnsetAmplitudes(double timeInSec, ConstantQ cqt) {
 			// Only onsets started within the last 0.2 s are visited. This assumes the buffers
 			// already reach StartFireTime plus the window half-width.
 			for (int i = amplitudeOnsets.Count - 1; i >= 0 && (timeInSec - amplitudeOnsets[i].StartFireTime < 0.2); i--) {
@@ -505,7 +504,7 @@ namespace SonicSharp {
 			erb20msLogBuffer = new TimeBuffer<double[]>(attackStep, sampleRate, 100);
 		}
 
-		protected override bool GetOnset(int time, ConstantQ.ConstantQ cqt)
+		protected override bool GetOnset(int time, ConstantQ cqt)
 		{
 			double timeInSec = (double) time / sampleRate;
 			var retval = false;

@@ -509,7 +509,7 @@ namespace SonicSharp
             var bc = frameSums25[0];
             var firingRates = frameSums25[5];
             var weights = ArrayUtils.Create(bc.Length, 1.0);
-            var tones = firingRates.Select((x, i) => new g<double, int>(Math.Abs(x), i))
+            var tones = firingRates.Select((x, i) => new { val = Math.Abs(x), idx = i })
                 .Where(x => bc[x.idx] > 2).ToArray();
             if (tones.Length == 0) return weights;
             Vector<double> impliedFundamental = new DenseVector(tones.Length);
