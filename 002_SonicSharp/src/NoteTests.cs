@@ -17,19 +17,17 @@ namespace SonicSharp
         /// </summary>
         public static NetNote[] NotePartials;
 
-        // The feature names of NetNote.GetValue; a network takes those its class has, in this order.
-        private static readonly string[] Features = { "maxd-3", "maxd-2", "maxd-1", "maxd1", "maxd2", "maxd3", "maxd4", "netAct", "netOnsetTime", "onsd-1", "onsd1", "onsd2", "onsd3", "onsd4" };
         private static Dictionary<int, FFNetwork> possibleNets;
 
         public NoteTests(List<FFNetwork> possibleNets)
         {
-            // A possible-note network serves the DiffClass that its file name ends in, e.g. P43.net.
-            NoteTests.possibleNets = possibleNets.ToDictionary(n => int.Parse(new string(n.netName.Split('.')[0].Where(char.IsDigit).ToArray())));
+            // A possible-note network serves the DiffClass that its name gives, P<class>.net.
+            NoteTests.possibleNets = possibleNets.ToDictionary(n => int.Parse(n.netName.Substring(1, 2)));
             NotePartials = Enumerable.Range(0, 88).Select(k => new NetNote(k)).ToArray();
         }
 
         /// <summary>
-        /// The weighted rise of the note's partials at its onset, on the key's partial weights.
+        /// The rise of the note's partials at its onset, weighted by the key's partial ratios.
         /// </summary>
         public static void SetCorr4FFTFactor(NetNote nn, bool corrected)
         {
@@ -38,38 +36,44 @@ namespace SonicSharp
         }
 
         /// <summary>
-        /// Whether the possible-note network of the note's class takes it for a played key.
+        /// Whether the possible-note network of the note's class takes it for a played key. The
+        /// network reads the values of NetNote.GetValue that the class has: maxd-s..maxd-1,
+        /// maxd1..maxdp, netAct, netOnsetTime, onsd-1 when there is a subharmonic, onsd1..onsdp.
         /// </summary>
         public static bool IsNewNote(NetNote nn)
         {
             int subs = nn.CQTPSubIdx.Length, partials = nn.CQTPIdx.Length;
-            var input = Features.Where(f => f.StartsWith("net") || (f.Contains('-') ? -(f[f.Length - 1] - '0') >= -subs : f[f.Length - 1] - '0' <= partials))
-                .Where(f => f != "onsd-1" || subs > 0).Select(nn.GetValue).ToArray();
-            return possibleNets[nn.DiffClass].TestPattern(input) > 0;
+            var names = Enumerable.Range(1, subs).Reverse().Select(j => "maxd-" + j)
+                .Concat(Enumerable.Range(1, partials).Select(j => "maxd" + j))
+                .Concat(new[] { "netAct", "netOnsetTime" })
+                .Concat(subs > 0 ? new[] { "onsd-1" } : new string[0])
+                .Concat(Enumerable.Range(1, partials).Select(j => "onsd" + j));
+            return possibleNets[nn.DiffClass].TestPattern(names.Select(nn.GetValue).ToArray()) > 0;
         }
 
         /// <summary>
         /// Whether a pending strike of a sounding key is a new strike of that key. Each LMS network
-        /// scores one measure of the strike at the key's partials and a constant last input; its
-        /// first output above its second is a vote for a new strike, and two votes decide.
+        /// reads one measure of the strike at the key's partials, then a constant 1; its first
+        /// output above its second is a vote for a new strike, and two votes decide.
         /// </summary>
         public bool IsRepeatedNote(List<Onset> onsets, NetNote strike, SortedSet<NetNote> active, int lastOnset, List<LMSNetwork> lms)
         {
             var old = active.First(x => x.NoteNumber == strike.NoteNumber);
-            var keyIdx = strike.LmsPIdx.Select(i => Math.Min(i + 12, 87)).ToArray();
+            // The LMS scale lies on the constant-Q bins; the oscillator groups' key scale starts
+            // twelve keys lower.
+            Func<double[], int, double[]> atPartials = (m, shift) => strike.LmsPIdx.Where(i => i + shift < m.Length).Select(i => m[i + shift]).ToArray();
             var measures = new[]
             {
-                strike.OnsetCqtDbDif.TakeC(strike.LmsPIdx),
-                ArrayUtils.SubtractC(strike.MaxOnsetCQTDb, old.MaxOnsetCQTDb).TakeC(strike.LmsPIdx),
-                strike.ptOnsetAAttackStrength.TakeC(keyIdx),
-                strike.ptOnsetAttackStrength.TakeC(keyIdx)
+                atPartials(strike.OnsetCqtDbDif, 0),
+                atPartials(ArrayUtils.SubtractC(strike.MaxOnsetCQTDb, old.MaxOnsetCQTDb), 0),
+                atPartials(strike.ptOnsetAAttackStrength, 12),
+                atPartials(strike.ptOnsetAttackStrength, 12)
             };
             int votes = 0;
             for (int n = 0; n < lms.Count; n++)
             {
                 var inv = new DenseVector(lms[n].numinput);
-                for (int i = 0; i < measures[n].Length; i++)
-                    inv[i] = measures[n][i];
+                inv.SetSubVector(0, measures[n].Length, new DenseVector(measures[n]));
                 inv[inv.Count - 1] = 1;
                 var outv = new DenseVector(lms[n].numoutput);
                 lms[n].CalcOutput(inv, outv);

@@ -241,6 +241,9 @@ namespace SonicSharp {
 				// step is added so the detection grid stays aligned to absolute time across
 				// frames.
 				if ((step + k) % attackStep == 0) {
+					// The buffers start at the first detection time, which is later than 0 when the
+					// analysis starts later.
+					if (erb20msLogBuffer.IsEmpty()) erb20msLogBuffer.StartTime = time + k;
 					erb20msLogBuffer.Add(ArrayUtils.ToDbAndTresholdC(ErbFiltEnv20ms, -75));
 					newOnset |= GetOnset(time + k, cqt);
 				}
@@ -286,6 +289,7 @@ namespace SonicSharp {
 			var octs = CalcErbOctaves(time);
 			var erb20MsPlusNoiseLogMeanOct = octs.Item1;
 			var erb20MsAboveNoiseLogMeanOct = octs.Item2;
+			if (erb20msLogMeanOctBuffer.IsEmpty()) erb20msLogMeanOctBuffer.StartTime = time;
 			erb20msLogMeanOctBuffer.Add(erb20MsPlusNoiseLogMeanOct);
 			for (int i = 0; i < NumIntervals; i++) {
 				double stateSum = 0;

@@ -287,7 +287,8 @@ namespace SonicSharp
                                             numFreqs, freqs, tuningFactor, 
                                             numPartials, startPartial, 
                                             buffSize, gLimit, gSync, sampleRate);
-            this.cqt = new ConstantQ(ConstantQ.ConstantQTypeEnum.Klapuri, samples, frameStepSize, sampleRate);
+            // The transform reads the recording up to the end time only, as the frame sums do.
+            this.cqt = new ConstantQ(ConstantQ.ConstantQTypeEnum.Klapuri, samples.Take((int)(eTime1 * sampleRate)).ToArray(), frameStepSize, sampleRate);
 
             //init internal values
             Globals.LmsFreqScale = new double[numFreqs];
