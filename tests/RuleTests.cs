@@ -105,11 +105,10 @@ namespace SonicSharp.Tests
             var high = Strike(new double[] { 0, 5, 10, 20 });
             NoteTests.SetCorr4FFTFactor(low, false);
             NoteTests.SetCorr4FFTFactor(high, false);
-            high.OnsetCorrectedCqtDbDif = low.OnsetCqtDbDif;
-            var corrected = high.corr4FFTFactor;
-            NoteTests.SetCorr4FFTFactor(high, true);
+            Assert.True(low.corr4FFTFactor > high.corr4FFTFactor);
 
-            Assert.True(low.corr4FFTFactor > corrected);
+            high.OnsetCorrectedCqtDbDif = low.OnsetCqtDbDif;
+            NoteTests.SetCorr4FFTFactor(high, true);
             Assert.Equal(low.corr4FFTFactor, high.corr4FFTFactor);
         }
 

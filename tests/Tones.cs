@@ -13,6 +13,7 @@ namespace SonicSharp.Tests
     static class Tones
     {
         public const int Rate = 44100;
+        private static readonly double[] Partials = { 1, .5, .3, .2, .1 };
 
         /// <summary>
         /// A fundamental and four harmonics decaying as exp(-2t), for each (MIDI key, start s,
@@ -28,8 +29,8 @@ namespace SonicSharp.Tests
                 for (int i = 0; i < n; i++)
                 {
                     double t = (double)i / Rate;
-                    for (int h = 1; h <= 5 && f * h < Rate / 2; h++)
-                        y[i0 + i] += new[] { 1, .5, .3, .2, .1 }[h - 1] * Math.Exp(-2 * t) * Math.Sin(2 * Math.PI * f * h * t);
+                    for (int h = 1; h <= Partials.Length && f * h < Rate / 2; h++)
+                        y[i0 + i] += Partials[h - 1] * Math.Exp(-2 * t) * Math.Sin(2 * Math.PI * f * h * t);
                 }
             }
             double max = y.Max(Math.Abs);
