@@ -70,6 +70,16 @@ namespace SonicSharp.Tests
         }
 
         [Fact]
+        public void BassKeyAloneGivesOnlyItsKey()
+        {
+            // At the attack every oscillator group holds only the bank's stand-in for zero; such
+            // frames must not reach full scale, or every key's network fires.
+            var notes = Transcribe(Tones.Wav(dir, "ds2.wav", 2, 0, (39, 0.5, 1.5)));
+
+            Assert.Equal(new[] { 18 }, notes.Select(n => n.key));
+        }
+
+        [Fact]
         public void TwoKeysTogetherOnAnyThreadCount()
         {
             var wav = Tones.Wav(dir, "c4a4.wav", 2, 0, (60, 0.5, 1.5), (69, 0.5, 1.5));

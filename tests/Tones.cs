@@ -16,8 +16,8 @@ namespace SonicSharp.Tests
         private static readonly double[] Partials = { 1, .5, .3, .2, .1 };
 
         /// <summary>
-        /// A fundamental and four harmonics decaying as exp(-2t), for each (MIDI key, start s,
-        /// length s), detuned by cents; mono 16-bit, peak 0.5.
+        /// A fundamental and four harmonics rising in 5 ms and decaying as exp(-2t), for each (MIDI
+        /// key, start s, length s), detuned by cents; mono 16-bit, peak 0.5.
         /// </summary>
         public static string Wav(string dir, string name, double seconds, double cents, params (int key, double start, double length)[] notes)
         {
@@ -28,9 +28,9 @@ namespace SonicSharp.Tests
                 int i0 = (int)(start * Rate), n = Math.Min((int)(length * Rate), y.Length - i0);
                 for (int i = 0; i < n; i++)
                 {
-                    double t = (double)i / Rate;
+                    double t = (double)i / Rate, envelope = Math.Min(1, t / 0.005) * Math.Exp(-2 * t);
                     for (int h = 1; h <= Partials.Length && f * h < Rate / 2; h++)
-                        y[i0 + i] += Partials[h - 1] * Math.Exp(-2 * t) * Math.Sin(2 * Math.PI * f * h * t);
+                        y[i0 + i] += Partials[h - 1] * envelope * Math.Sin(2 * Math.PI * f * h * t);
                 }
             }
             double max = y.Max(Math.Abs);

@@ -34,7 +34,9 @@ namespace SonicSharp
             if (sqrt)
                 x.Apply(Math.Sqrt);
             double max = x.Max();
-            if (max > 0)
+            // The oscillator bank writes the smallest normal float (1.2e-38) in place of a zero
+            // output; a frame of only such values stays near zero instead of reaching full scale.
+            if (max > 1e-30)
                 x.Multiply(1 / max);
             return x;
         }
