@@ -80,6 +80,31 @@ namespace SonicSharp.Tests
         }
 
         [Fact]
+        public void NoOctaveBelowPlayedKeys()
+        {
+            // C2's group hears C3's partials: alone, C2's odd partials are missing; with G3, the
+            // groups of C3 and G3 lock more firmly than C2's own.
+            Assert.Equal(new[] { 27 }, Transcribe(Tones.Wav(dir, "c3.wav", 2, 0, (48, 0.5, 1.5))).Select(n => n.key));
+            Assert.Equal(new[] { 27, 34 }, Transcribe(Tones.Wav(dir, "c3g3.wav", 2, 0, (48, 0.5, 1.5), (55, 0.5, 1.5))).Select(n => n.key));
+        }
+
+        [Fact]
+        public void LegatoScaleGivesEachKeyOnce()
+        {
+            // Five keys 0.3 s apart, each held. A held key is not struck again by its neighbour's
+            // strike (the second key sounds on past the third's onset), nor does its network
+            // turning on again late make a note.
+            foreach (int first in new[] { 48, 67 })
+            {
+                var keys = new[] { 0, 2, 4, 5, 7 }.Select(d => first + d).ToArray();
+                var notes = Transcribe(Tones.Wav(dir, "legato.wav", 3, 0, keys.Select((k, i) => (k, 0.5 + 0.3 * i, 2.5 - 0.3 * i)).ToArray()));
+
+                Assert.Equal(keys.Select(k => k - 21), notes.Select(n => n.key));
+                Assert.True(notes[1].onset + notes[1].length > 1.2);
+            }
+        }
+
+        [Fact]
         public void TwoKeysTogetherOnAnyThreadCount()
         {
             var wav = Tones.Wav(dir, "c4a4.wav", 2, 0, (60, 0.5, 1.5), (69, 0.5, 1.5));

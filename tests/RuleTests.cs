@@ -117,14 +117,21 @@ namespace SonicSharp.Tests
         {
             var dir = Path.Combine(Path.GetDirectoryName(typeof(Sonic).Assembly.Location), "networks");
             new NoteTests(Directory.GetFiles(dir, "P*.net").Select(f => new FFNetwork(f)).ToList());
-            NetNote Note(int subs, double[] maxd, double[] onsd) => new NetNote(48)
+            NetNote Note(int subs, double[] maxd, double[] onsd, int partials = 4, double netOn = 0) => new NetNote(48)
             {
-                CQTPSubIdx = new int[subs], CQTPIdx = new int[4], DiffClass = 40 + subs, MaxOnsDiff = maxd, OnsDiff = onsd, netAct = 1
+                CQTPSubIdx = new int[subs], CQTPIdx = new int[partials], DiffClass = partials * 10 + subs, MaxOnsDiff = maxd, OnsDiff = onsd, netAct = 1,
+                netOnsetTime = netOn
             };
 
             // No subharmonic: kept while its first partial is near the loudest bin.
             Assert.True(NoteTests.IsNewNote(Note(0, new double[] { 0, 6, 10, 14 }, new double[] { 50, 45, 40, 35 })));
             Assert.False(NoteTests.IsNewNote(Note(0, new double[] { 20, 26, 30, 34 }, new double[] { 50, 45, 40, 35 })));
+            // Dropped: a lone partial 13 dB below the loudest bin, a missing second partial, a first
+            // partial that did not rise at the onset, a network that turned on 0.8 s after it.
+            Assert.False(NoteTests.IsNewNote(Note(3, new double[] { 40, 40, 40, 13 }, new double[] { 0, 0, 0, 40 }, 1)));
+            Assert.False(NoteTests.IsNewNote(Note(0, new double[] { 0, 25, 5, 26 }, new double[] { 50, 45, 40, 35 })));
+            Assert.False(NoteTests.IsNewNote(Note(0, new double[] { 0, 6, 10, 14 }, new double[] { 0, 45, 40, 35 })));
+            Assert.False(NoteTests.IsNewNote(Note(0, new double[] { 0, 6, 10, 14 }, new double[] { 50, 45, 40, 35 }, 4, 0.8)));
             // The octave below is as loud: dropped when it rose with the note, kept when it sounded before.
             Assert.False(NoteTests.IsNewNote(Note(3, new double[] { 40, 35, 0, 6, 10, 14, 18 }, new double[] { 0, 0, 50, 45, 40, 35, 30 })));
             Assert.True(NoteTests.IsNewNote(Note(3, new double[] { 40, 35, 0, 6, 10, 14, 18 }, new double[] { 0, 0, 2, 45, 40, 35, 30 })));

@@ -54,7 +54,8 @@ namespace SonicSharp
         /// <summary>
         /// Whether a pending strike of a sounding key is a new strike of that key. Each LMS network
         /// reads one measure of the strike at the key's partials, then a constant 1; its first
-        /// output above its second is a vote for a new strike, and two votes decide.
+        /// output above its second is a vote for a new strike. A strike raises the key's partials:
+        /// the rise vote (RG) and one more decide.
         /// </summary>
         public bool IsRepeatedNote(List<Onset> onsets, NetNote strike, SortedSet<NetNote> active, int lastOnset, List<LMSNetwork> lms)
         {
@@ -70,6 +71,7 @@ namespace SonicSharp
                 atPartials(strike.ptOnsetAttackStrength, 12)
             };
             int votes = 0;
+            bool rose = false;
             for (int n = 0; n < lms.Count; n++)
             {
                 var inv = new DenseVector(lms[n].numinput);
@@ -78,9 +80,12 @@ namespace SonicSharp
                 var outv = new DenseVector(lms[n].numoutput);
                 lms[n].CalcOutput(inv, outv);
                 if (outv[0] > outv[1])
+                {
                     votes++;
+                    rose |= n == 0;
+                }
             }
-            return votes >= 2;
+            return rose && votes >= 2;
         }
     }
 }
