@@ -39,7 +39,7 @@ namespace SonicSharp
                 ++index;
             }
             fileName = name;
-            using (var br = new BinaryReader(File.Open(fileName, FileMode.Open, FileAccess.Read)))
+            using (var br = new BinaryReader(File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.Read)))
             {
                 numinput = br.ReadInt32();
                 numoutput = br.ReadInt32();
