@@ -182,11 +182,14 @@ namespace SonicSharp.Tests
         [Fact]
         public void TuningOfDetunedRecording()
         {
-            var r = Tones.Run(dir, Tones.Wav(dir, "det.wav", 2, 30, (69, 0.5, 1.5)), "out.mid", "-t", "10");
+            var r = Tones.Run(dir, Tones.Wav(dir, "det.wav", 2.5, 30, (69, 0.5, 2), (60, 1.0, 1.5)), "out.mid", "-t", "10");
 
             var factor = double.Parse(r.output.Split('\n').Single(l => l.StartsWith("Tuning factor is:")).Substring(17), System.Globalization.CultureInfo.InvariantCulture);
             Assert.InRange(factor, Math.Pow(2, 20 / 1200.0), Math.Pow(2, 40 / 1200.0));
-            Assert.Equal(48, Assert.Single(Tones.Notes(r.output)).key);
+            var notes = Tones.Notes(r.output);
+            Assert.Equal(new[] { 48, 39 }, notes.Select(n => n.key));
+            // The held A4 lasts to the end, as it does in tune.
+            Assert.InRange(notes[0].onset + notes[0].length, 2.4, 2.6);
         }
 
         [Fact]
@@ -194,12 +197,13 @@ namespace SonicSharp.Tests
         {
             var wav = Tones.Wav(dir, "a4.wav", 2, 0, (69, 0.5, 1.5));
             var nets = Path.Combine(Path.GetDirectoryName(typeof(Sonic).Assembly.Location), "networks");
-            Directory.CreateDirectory(Path.Combine(dir, "mine"));
+            Directory.CreateDirectory(Path.Combine(dir, "my.nets"));
             foreach (var f in Directory.GetFiles(nets))
-                File.Copy(f, Path.Combine(dir, "mine", Path.GetFileName(f)));
+                File.Copy(f, Path.Combine(dir, "my.nets", Path.GetFileName(f)));
             Directory.CreateDirectory(Path.Combine(dir, "empty"));
 
-            Assert.Equal(48, Assert.Single(Transcribe(wav, "-n", "mine")).key);
+            Assert.Equal(48, Assert.Single(Transcribe(wav, "-n", "my.nets")).key);
+            Assert.Equal(48, Assert.Single(Transcribe(wav, "-n", Path.Combine(dir, "my.nets"))).key);
             var r = Tones.Run(dir, wav, "out.mid", "-n", "empty");
             Assert.NotEqual(0, r.code);
             Assert.Contains("Some network files are missing. Please reinstall...", r.error);

@@ -54,9 +54,9 @@ namespace SonicSharp.Tests
             }
         }
 
-        private static float[] Sine(double freq, double start, double seconds)
+        private static float[] Sine(double freq, double start, double seconds, int rate = Tones.Rate)
         {
-            return Enumerable.Range(0, (int)(seconds * Tones.Rate)).Select(i => i < start * Tones.Rate ? 0f : (float)Math.Sin(2 * Math.PI * freq * i / Tones.Rate)).ToArray();
+            return Enumerable.Range(0, (int)(seconds * rate)).Select(i => i < start * rate ? 0f : (float)Math.Sin(2 * Math.PI * freq * i / rate)).ToArray();
         }
 
         [Fact]
@@ -87,6 +87,54 @@ namespace SonicSharp.Tests
 
             Assert.Equal(36, Array.IndexOf(frame, frame.Max()));
             Assert.InRange(frame[36], 20 * Math.Log10(.25) - 1, 20 * Math.Log10(.25) + 1);
+
+            // A step that does not divide the register length still flushes the tail, to silence.
+            cq = new ConstantQ(ConstantQ.ConstantQTypeEnum.Sonic, Sine(440, 0.5, 1.5), 512, Tones.Rate);
+            Assert.All(cq.Get(1.95), v => Assert.Equal(-75, v));
+        }
+
+        [Fact]
+        public void ConstantQAtAnotherSampleRate()
+        {
+            Globals.OscillatorBankFreqScale = Enumerable.Range(0, 88).Select(k => 27.5 * Math.Pow(2, k / 12.0)).ToArray();
+            foreach (var type in new[] { ConstantQ.ConstantQTypeEnum.Sonic, ConstantQ.ConstantQTypeEnum.Klapuri })
+            {
+                var frame = new ConstantQ(type, Sine(440, 0.5, 1.5, 48000), 480, 48000).Get(1.0);
+
+                Assert.Equal(36, Array.IndexOf(frame, frame.Max()));
+            }
+        }
+
+        [Fact]
+        public void ErbBankLinesUpItsChannelsInAFullBlock()
+        {
+            var eb = new ErbFilterBank(20, null, null, null, 100, 4000, Tones.Rate);
+            eb.MakeErbFilters();
+            var input = new double[7056];
+            input[1000] = 1;
+            var output = Enumerable.Range(0, 20).Select(_ => new double[input.Length]).ToArray();
+
+            eb.ERBFilterBankStep(input, 0, input.Length, output, null, true);
+
+            var centroids = output.Select(o => o.Select((v, i) => v * v * i).Sum() / o.Sum(v => v * v)).ToArray();
+            Assert.InRange(centroids.Max() - centroids.Min(), 0, 2);
+        }
+
+        [Fact]
+        public void ElmanNetworkReadsItsContext()
+        {
+            string path = Path.Combine(Tones.TempDir(), "elman.net");
+            File.WriteAllLines(path, new[]
+            {
+                "SNNS network definition file V1.4-3D", "no. of units : 4", "no. of connections : 3", "unit definition section :",
+                "no.|typeName|unitName|act|bias|st|position|act func|out func|sites", "---",
+                "1|||0|0|i|||", "2|||0|-5|h|||", "3|||0|0|o|||", "4|||1|0|sh|||", "---",
+                "connection definition section :", "target|site|source:weight", "---", "2||1:0,4:10", "3||2:10", "---"
+            });
+
+            // The hidden unit's sum is 10 * context 1 - 5, so the output is near 1; without the
+            // context it would be near 0.
+            Assert.InRange(new FFNetwork(path).TestPattern(new double[] { 0 }), .9, 1);
         }
 
         private static NetNote Strike(double[] rise)

@@ -53,7 +53,7 @@ namespace SonicSharp
 
             // The upper bound is 55 times 2^(83/12), which gives 84 semitone steps above 55 Hz at
             // 12 bins per octave.
-            kCq = new ManagedCQ(44100, 55, 55 * Math.Pow(2, 6.916666666666666666666666666666), 12, 2, .5);
+            kCq = new ManagedCQ(sampleRate, 55, 55 * Math.Pow(2, 6.916666666666666666666666666666), 12, 2, .5);
             FrequencyBins = new double[kCq.BinFrequencies.Length];
             Array.Copy(kCq.BinFrequencies, FrequencyBins, kCq.BinFrequencies.Length);
             Globals.CqtFreqScale = FrequencyBins;
@@ -157,8 +157,8 @@ namespace SonicSharp
                 for (int i = 0; i < length; ++i)
                 {
                     //Precalculate sin(2 PI half_wlen) and cos(2 PI half_wlen)
-                    sinV[bandIndex][i] = Math.Sin(2.0 * Math.PI * i / 44100 * omega);
-                    cosV[bandIndex][i] = Math.Cos(2.0 * Math.PI * i/ 44100 * omega);
+                    sinV[bandIndex][i] = Math.Sin(2.0 * Math.PI * i / sampleRate * omega);
+                    cosV[bandIndex][i] = Math.Cos(2.0 * Math.PI * i/ sampleRate * omega);
 
                 }
             }
@@ -222,8 +222,8 @@ namespace SonicSharp
                 if (soundIdx >= sound.Length)
                 {
 
-                    // Flushes the tail by pushing one register length of zeros, so the last
-                    // samples pass through every kernel.
+                    // Flushes the tail by pushing one register length of zeros, rounded up to
+                    // whole steps, so the last samples pass through every kernel.
                     cqBuffer.AddRange(Rescale(GetRemainingSonicCq()));
                     return false;
                 }
@@ -283,7 +283,7 @@ namespace SonicSharp
 
         private List<double[]> GetRemainingSonicCq()
         {
-            return ProcessSonicCq(new double[sCqBuffer.Length]);
+            return ProcessSonicCq(new double[(sCqBuffer.Length + StepSize - 1) / StepSize * StepSize]);
         }
 
         //bank of resonators

@@ -178,6 +178,9 @@ namespace SonicSharp
                     maxDelay = groupDelay[n];
 
             }
+            // The measurement's buffers are dropped, so the next reset step, or PrepareBuffer,
+            // sizes them for its own block and these delays.
+            buffer = null;
 
         }
         /// <summary>

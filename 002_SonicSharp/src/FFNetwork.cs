@@ -36,8 +36,7 @@ namespace SonicSharp
 		public int tdnnDelay;
         
 		/// <summary>
-		/// Inputs of 10000 or more give 0 instead of 1, so very large positive sums switch a unit
-		/// off rather than saturating it.
+		/// Inputs of 10000 or more give 1, the logistic's limit.
 		/// </summary>
 		static double Act_Logistic(double tt)
 		{
@@ -45,7 +44,7 @@ namespace SonicSharp
 			if (tt < 10000)
 				return (1 / (1 + Math.Exp(-tt)));
 			else
-				return 0;
+				return 1;
 		}
 
         
@@ -55,10 +54,8 @@ namespace SonicSharp
 			// vectors; 1 means no delay split.
 			tdnnDelay = 1;
 			actFun = 0;
-			load_network(n);
-			// This reset runs after loading, so numcontext is always 0 once construction ends,
-			// even for an Elman file; the context arrays keep what the loader stored in them.
 			numcontext = 0;
+			load_network(n);
 		}
 
 		public virtual int krui_getNoOfInputUnits()
@@ -327,10 +324,12 @@ namespace SonicSharp
 			}
 			else
 			{            
-				double[] ins = new double[numinput + 1];
-				// A constant 1 input multiplies the bias stored in the last weight slot.
-				ins[numinput] = 1;
+				double[] ins = new double[numinput + numcontext + 1];
+				// The context activations follow the inputs, and a constant 1 input multiplies the
+				// bias stored in the last weight slot.
+				ins[numinput + numcontext] = 1;
 				Array.Copy(netinp, ins, numinput);
+				context_activations?.CopyTo(ins, numinput);
 				var inputs = new DenseVector(ins);
 				if (actFun != 0)
 				{

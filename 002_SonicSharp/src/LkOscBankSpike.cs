@@ -118,11 +118,11 @@ namespace SonicSharp
                     if (freq[i] < 80)
                     {
                         int startOsc = (int)Math.Floor(80 / freq[i]);
-                        this.oscGroups[i] = new LkOscGroupSpike(eb, this, nOsc[i], startOsc, freq[i] * this.tuningFactor, this.limit, this.sync, this.sampleRate, i);
+                        this.oscGroups[i] = new LkOscGroupSpike(eb, this, nOsc[i], startOsc, freq[i], this.limit, this.sync, this.sampleRate, i);
                     }
                     else
                     {
-                        this.oscGroups[i] = new LkOscGroupSpike(eb, this, nOsc[i], 0, freq[i] * this.tuningFactor, this.limit, this.sync, this.sampleRate, i);
+                        this.oscGroups[i] = new LkOscGroupSpike(eb, this, nOsc[i], 0, freq[i], this.limit, this.sync, this.sampleRate, i);
                     }
                 }
             }
@@ -130,7 +130,7 @@ namespace SonicSharp
             {
                 for (int i = 0; i < numFreqs; i++)
                 {
-                    this.oscGroups[i] = new LkOscGroupSpike(eb, this, nOsc[i], sO, freq[i] * this.tuningFactor, this.limit, this.sync, this.sampleRate, i);
+                    this.oscGroups[i] = new LkOscGroupSpike(eb, this, nOsc[i], sO, freq[i], this.limit, this.sync, this.sampleRate, i);
                 }
             }
 

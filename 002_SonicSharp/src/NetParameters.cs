@@ -45,10 +45,10 @@ namespace SonicSharp
         {
             int index;
             string fileNameNonpath;
-            if ((index = str.IndexOf("/")) != -1)
+            if ((index = str.LastIndexOfAny(new[] { '/', '\\' })) != -1)
             {
-                // Only the part after the first '/' is kept, so a path with more directories keeps
-                // its inner separators.
+                // Only the part after the last separator is kept, so the directories' dots do
+                // not shift the fields.
                 fileNameNonpath = str.Substring(index + 1);
             }
             else
@@ -91,7 +91,7 @@ namespace SonicSharp
         {
             int index;
             string fileNameNonpath;
-            if ((index = str.IndexOf(Path.DirectorySeparatorChar)) != -1)
+            if ((index = str.LastIndexOfAny(new[] { '/', '\\' })) != -1)
             {
                 fileNameNonpath = str.Substring(index + 1);
             }
@@ -173,7 +173,7 @@ namespace SonicSharp
         {
             int index;
             string fileNameNonpath;
-            if ((index = str.IndexOf(Path.DirectorySeparatorChar)) != -1)
+            if ((index = str.LastIndexOfAny(new[] { '/', '\\' })) != -1)
             {
                 fileNameNonpath = str.Substring(index + 1);
             }

@@ -48,18 +48,18 @@ namespace SonicSharp {
 
 		public IntegrateAndFireOnset(double time, double strength, int onsetChannel, double? startFireTime = null) {
 			if(startFireTime == null) startFireTime = time;
-			// Both times are moved 10 ms earlier. perc is still built from the unshifted time, so
-			// the first merge weighs this onset's own time without the shift.
+			// Both times are moved 10 ms earlier, and perc is built from the moved time, as the
+			// merged times are.
 			Time = time - 0.01;
 			Strength = strength;
-			perc = time * strength;
+			perc = Time * strength;
 			StartFireTime = startFireTime.Value - 0.01;
 			sPerc = StartFireTime * Strength;
 			// One slot per channel of AmplitudeOnsetDetector (NumIntervals is 22). onsetChannel
 			// must be below 22.
 			act = new double[22];
 			act[onsetChannel] = Strength;
-			UpdateVariance(time, Strength);
+			UpdateVariance(Time, Strength);
 		}
 
 		/// <summary>
@@ -298,7 +298,7 @@ namespace SonicSharp {
 				if (erb20MsPlusNoiseLogMeanOct[i] >= -60) {
 					stateSum = erb20MsAboveNoiseLogMeanOct[i];
 					if (erb20MsPlusNoiseLogMeanOct[i] < -57)
-						stateSum *= (erb20MsPlusNoiseLogMeanOct[i] + 60) / 6;
+						stateSum *= (erb20MsPlusNoiseLogMeanOct[i] + 60) / 3;
 				}
 				if (repFlag[i] == 1) {
 					state[i] = 0.3 * stateSum + 0.7 * state[i];

@@ -223,7 +223,7 @@ namespace SonicSharp
                                     if (newTunings[i] >= 1) newTunings[i] /= _1_12;
                                 }
                             //End of 1/12 scaling
-                            var mean = MathNet.Numerics.Statistics.Statistics.Mean(tunings);
+                            var mean = MathNet.Numerics.Statistics.Statistics.Mean(newTunings);
                             var newWeights = new double[gTuning];
                             for (int i = 0; i < newTunings.Length; i++)
                             {

@@ -194,9 +194,9 @@ namespace SonicSharp
             // notes still sounding can be closed.
             while (osFullTime < eTime + 11000)
             {
-                // Progress is printed every 50 frames; the divisor assumes 44100 Hz.
+                // Progress, in seconds, is printed every 50 frames.
                 if (osFullTime % (50 * sim.frameStepSize) == 0)
-                    Console.Error.WriteLine("{0:0.000}", osFullTime / 44100.0);
+                    Console.Error.WriteLine("{0:0.000}", (double) osFullTime / sim.sampleRate);
 
 
                 bool doOna = false;

@@ -122,8 +122,9 @@ namespace SonicSharp
             }
 
             // The first block only primes the filter state. The following block is the one that
-            // gets analysed.
+            // gets analysed; past the recording's end it holds zeros, not the priming samples.
             bank.ErbFilterBufferFill(input);
+            Array.Clear(input, 0, input.Length);
             for (var i = 0; i < framesToSample && i1 < samples.Length; i++)
             {
                 input[i] = samples[i1++];

@@ -307,13 +307,11 @@ namespace SonicSharp
                 {
                     OscSimFiring ct = groupFirings[osf.AbsTimeInd];
                     ct.OscGroupOutAndAmplitude += osf.OscGroupOutAndAmplitude;
-                    ct.OscGroupOutput += osf.OscGroupOutput;
-                    // The average uses the already-summed ct.OscGroupOutput, so the existing
-                    // entry's weight includes the new output.
                     ct.Osc1Freq = (osf.Osc1Freq * osf.OscGroupOutput + ct.Osc1Freq * ct.OscGroupOutput) /
                                       (ct.OscGroupOutput + osf.OscGroupOutput);
                     ct.OscGroupFreq = (osf.OscGroupFreq * osf.OscGroupOutput + ct.OscGroupFreq * ct.OscGroupOutput) /
                                       (ct.OscGroupOutput + osf.OscGroupOutput);
+                    ct.OscGroupOutput += osf.OscGroupOutput;
                 }
                 else groupFirings.Add(osf.AbsTimeInd, osf);
             }
