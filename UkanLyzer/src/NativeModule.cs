@@ -5,7 +5,6 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
-using d;
 using std;
 
 internal partial class NativeModule
@@ -158,57 +157,57 @@ internal partial class NativeModule
 	[DllImport("UkanLyzer", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern af *WriteDouble(af *p0, double p1);
+	internal unsafe static extern ostream *WriteDouble(ostream *p0, double p1);
 
 	[DllImport("UkanLyzer", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern sbyte GetFill(ah *p0);
+	internal unsafe static extern sbyte GetFill(ios *p0);
 
 	[DllImport("UkanLyzer", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern ag *GetStreamBuffer(ah *p0);
+	internal unsafe static extern streambuf *GetStreamBuffer(ios *p0);
 
 	[DllImport("UkanLyzer", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern void SetState(ah *p0, int p1, [MarshalAs(UnmanagedType.U1)] bool p2);
+	internal unsafe static extern void SetState(ios *p0, int p1, [MarshalAs(UnmanagedType.U1)] bool p2);
 
 	[DllImport("UkanLyzer", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern af *Flush(af *p0);
+	internal unsafe static extern ostream *Flush(ostream *p0);
 
 	[DllImport("UkanLyzer", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern void FinishOutput(af *p0);
+	internal unsafe static extern void FinishOutput(ostream *p0);
 
 	[DllImport("UkanLyzer", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern af *GetTiedStream(ah *p0);
+	internal unsafe static extern ostream *GetTiedStream(ios *p0);
 
 	[DllImport("UkanLyzer", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern int PutChar(ag *p0, sbyte p1);
+	internal unsafe static extern int PutChar(streambuf *p0, sbyte p1);
 
 	[DllImport("UkanLyzer", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern af *Put(af *p0, sbyte p1);
+	internal unsafe static extern ostream *Put(ostream *p0, sbyte p1);
 
 	[DllImport("UkanLyzer", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern long PutChars(ag *p0, sbyte *p1, long p2);
+	internal unsafe static extern long PutChars(streambuf *p0, sbyte *p1, long p2);
 
 	[DllImport("UkanLyzer", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
-	internal unsafe static extern sbyte Widen(ah *p0, sbyte p1);
+	internal unsafe static extern sbyte Widen(ios *p0, sbyte p1);
 
 	[DllImport("UkanLyzer", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
@@ -298,63 +297,54 @@ internal partial class NativeModule
 
 	internal unsafe static void ReleaseIosBase(ac* stream)
 	{
-		jl(stream);
+		DestroyIosBase(stream);
 	}
 
-	internal unsafe static void ReleaseLocale(y* locale)
+	internal unsafe static void ReleaseLocale(locale* locale)
 	{
-		jn(locale);
+		DestroyLocale(locale);
 	}
 
-	internal unsafe static void ReleaseFacet(z* facet)
+	internal unsafe static void ReleaseFacet(facet* facet)
 	{
-		jp(facet);
+		DestroyFacet(facet);
 	}
 
-	internal unsafe static void ReleaseLocaleId(ad* id)
+	internal unsafe static void ReleaseLocaleId(locale_id* id)
 	{
-		jr(id);
+		DestroyLocaleId(id);
 	}
 
 	internal unsafe static void ReleaseCodecvtBase(ab* codecvt)
 	{
-		jt(codecvt);
+		DestroyCodecvtBase(codecvt);
 	}
 
 	/// <summary>
 	/// Only the first 8 bytes are copied from source to target.
 	/// </summary>
-	internal unsafe static o *CopyPosition(aa* source, o *target)
+	internal unsafe static o *CopyPosition(fpos* source, o *target)
 	{
 		*(long *)target = *(long *)source;
 		return target;
 	}
 
-	internal unsafe static q *CopyPosition(aa* source, q *target)
+	internal unsafe static q *CopyPosition(fpos* source, q *target)
 	{
 		*(long*)target = *(long*)source;
 		return target;
 	}
 
-	internal unsafe static void ReleaseFilePosition(aa* position)
+	internal unsafe static void ReleaseFilePosition(fpos* position)
 	{
-		jw(position);
+		DestroyFilePosition(position);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsEarlier(w *c1, w *c2)
 	{
-		int result;
 		// The comparison is strict, so equal values return false.
-		if (mh(c1) < mh(c2))
-		{
-			result = 1;
-		}
-		else
-		{
-			result = 0;
-		}
-		return result != 0;
+		return GetTicks(c1) < GetTicks(c2);
 	}
 
 	/// <summary>
@@ -375,13 +365,13 @@ internal partial class NativeModule
 	/// <summary>
 	/// Only the first 8 bytes are copied from source to target.
 	/// </summary>
-	internal unsafe static bl* CopyLocaleData(ad* source, bl* target)
+	internal unsafe static bl* CopyLocaleData(locale_id* source, bl* target)
 	{
 		*(long *)target = *(long *)source;
 		return target;
 	}
 
-	internal unsafe static bk* CopyLocaleData(ad* source, bk *target)
+	internal unsafe static bk* CopyLocaleData(locale_id* source, bk *target)
 	{
 		*(long*)target = *(long*)source;
 		return target;
@@ -394,7 +384,7 @@ internal partial class NativeModule
 		FFT.D *impl = *(FFT.D **)fft;
 		if (impl != null)
 		{
-			oe(impl);
+			DestroyFftImpl(impl);
 			// 40 is passed to sized delete as the byte size of the FFT.D object.
 			delete(impl, 40uL);
 		}
@@ -404,7 +394,7 @@ internal partial class NativeModule
 	{
 		// The implementation pointer is passed without a null check. The FFT must still hold a
 		// live implementation.
-		of(*(FFT.D **)fft, inverse, realIn, imagIn, realOut, imagOut);
+		RunFftImpl(*(FFT.D **)fft, inverse, realIn, imagIn, realOut, imagOut);
 	}
 
 	internal unsafe static void DestroyFftReal(FFTReal* fft)
@@ -413,7 +403,7 @@ internal partial class NativeModule
 		FFTReal.D* impl = *(FFTReal.D**)fft;
 		if (impl != null)
 		{
-			ok(impl);
+			DestroyFftRealImpl(impl);
 			// 32 is passed to sized delete as the byte size of the FFTReal.D object.
 			delete(impl, 32uL);
 		}
@@ -422,7 +412,7 @@ internal partial class NativeModule
 	internal unsafe static void RunFftReal(FFTReal* fft, double* realIn, double* realOut, double* imagOut)
 	{
 		// Like RunFft, this requires a live implementation pointer.
-		ol(*(FFTReal.D**)fft, realIn, realOut, imagOut);
+		RunFftRealImpl(*(FFTReal.D**)fft, realIn, realOut, imagOut);
 	}
 
 	/// <summary>
@@ -465,10 +455,7 @@ internal partial class NativeModule
 		{
 			// (x - 1) & x is zero only when x has a single bit set, so exact powers of two are
 			// returned unchanged. Subtraction binds tighter than &.
-			if ((x - 1 & x) != 0)
-			{
-			}
-			else
+			if ((x - 1 & x) == 0)
 			{
 				return x;
 			}
@@ -512,7 +499,7 @@ internal partial class NativeModule
 				// Unrolled by eight: the first pass starts at factor 1, next 3 and multiplies 1
 				// through 8, and each later pass covers the next eight factors. For x = 10, limit
 				// is 3, so one pass gives 8! = 40320 and leaves factor at 9.
-				product = (double)factor * product * (double)(next - 1) * (double)next * (double)(next + 1) * (double)(next + 2) * (double)(next + 3) * (double)(next + 4) * (double)(next + 5);
+				product = factor * product * (next - 1) * next * (next + 1) * (next + 2) * (next + 3) * (next + 4) * (next + 5);
 				factor += 8;
 				next += 8;
 			}
@@ -525,7 +512,7 @@ internal partial class NativeModule
 		{
 			do
 			{
-				product = (double)factor * product;
+				product = factor * product;
 				factor++;
 			}
 			while (factor <= x);
@@ -569,16 +556,7 @@ internal partial class NativeModule
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool __scrt_is_safe_for_managed_code()
 	{
-		int result;
-		if (__scrt_native_dllmain_reason > 1)
-		{
-			result = 1;
-		}
-		else
-		{
-			result = 0;
-		}
-		return result != 0;
+		return __scrt_native_dllmain_reason > 1;
 	}
 
 	[SecuritySafeCritical]
@@ -592,22 +570,13 @@ internal partial class NativeModule
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsNativeInitializationRequired()
 	{
-		int result;
-		if (qf() && !gp || qg() && !gv && (int)__scrt_current_native_startup_state == 0)
-		{
-			result = 1;
-		}
-		else
-		{
-			result = 0;
-		}
-		return (byte)result != 0;
+		return HasPerProcess() && !_perProcessInitialized || HasNative() && !_nativeInitialized && __scrt_current_native_startup_state == 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool ReadInitializationFlag()
 	{
-		return gn;
+		return _initializationFlag;
 	}
 
 	internal static void ClearInitialized()
@@ -648,10 +617,10 @@ internal partial class NativeModule
 	[SecuritySafeCritical]
 	internal unsafe static void InitializeDefaultDomain(LanguageSupport* support)
 	{
-		// The message is set before qj runs, so a failure inside qj reports default-domain
-		// initialization.
-		SetHandleString((bw*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		qj();
+		// The message is set before InitializeDefaultDomainCore runs, so a failure inside it
+		// reports default-domain initialization.
+		SetHandleString((gcroot*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		InitializeDefaultDomainCore();
 	}
 
 	[DebuggerStepThrough]
@@ -660,7 +629,7 @@ internal partial class NativeModule
 	{
 		// The message is set before registration, so a failure here reports the unload-event
 		// stage.
-		SetHandleString((bw*)support, "The C++ module failed to load during registration for the unload events.\n");
+		SetHandleString((gcroot*)support, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterModuleUninitializer(OnDomainUnload);
 	}
 
@@ -676,15 +645,16 @@ internal partial class NativeModule
 		_exit_callback();
 		// The flags are reset so that a later load in the same process sees native startup as not
 		// yet done.
-		gp = false;
-		// _cexit runs only when gs was set, and the native startup state then returns to 0.
-		if (gs)
+		_perProcessInitialized = false;
+		// _cexit runs only when _nativeStartedByModule was set, and the native startup state then
+		// returns to 0.
+		if (_nativeStartedByModule)
 		{
 			_cexit();
-			__scrt_current_native_startup_state = (__scrt_native_startup_state)0;
-			gs = false;
+			__scrt_current_native_startup_state = 0;
+			_nativeStartedByModule = false;
 		}
-		gv = false;
+		_nativeInitialized = false;
 		return 0;
 	}
 
@@ -697,13 +667,13 @@ internal partial class NativeModule
 		// if the event fires more than once. A domain that never finished initializing is skipped.
 		if (_initialized != 0 && Interlocked.Exchange(ref _uninitialized, 1) == 0)
 		{
-			// gq counts live domains. Only the domain that brings it to zero runs ra, and it does
-			// so after its own exit callbacks.
-			bool isLast = Interlocked.Decrement(ref gq) == 0;
+			// _domainCount counts live domains. Only the domain that brings it to zero runs
+			// UninitializeDefaultDomain, and it does so after its own exit callbacks.
+			bool isLast = Interlocked.Decrement(ref _domainCount) == 0;
 			InvokeAppExitCallback();
 			if (isLast)
 			{
-				ra();
+				UninitializeDefaultDomain();
 			}
 		}
 	}
@@ -717,11 +687,11 @@ internal partial class NativeModule
 		{
 			// This undoes the increment made in InitializeLanguageSupport, so a failed load still
 			// releases its share of the domain count.
-			bool isLast = Interlocked.Decrement(ref gq) == 0;
+			bool isLast = Interlocked.Decrement(ref _domainCount) == 0;
 			InvokeAppExitCallback();
 			if (isLast)
 			{
-				ra();
+				UninitializeDefaultDomain();
 			}
 		}
 		catch (Exception nestedException)
@@ -737,14 +707,14 @@ internal partial class NativeModule
 	[SecurityCritical]
 	internal unsafe static LanguageSupport *ConstructLanguageSupport(LanguageSupport* support)
 	{
-		AllocateHandleString((bw*)support);
+		AllocateHandleString((gcroot*)support);
 		return support;
 	}
 
 	[SecurityCritical]
 	internal unsafe static void DestroyLanguageSupport(LanguageSupport* support)
 	{
-		FreeHandleString((bw*)support);
+		FreeHandleString((gcroot*)support);
 	}
 
 	[DebuggerStepThrough]
@@ -758,7 +728,7 @@ internal partial class NativeModule
 		{
 			// The handle string holds the message for the current load stage. Whatever stage is
 			// reached before an exception is the one ThrowModuleLoadException reports.
-			SetHandleString((bw*)support, "The C++ module failed to load.\n");
+			SetHandleString((gcroot*)support, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
@@ -768,10 +738,10 @@ internal partial class NativeModule
 				// The increment sits in the finally of an empty constrained region so that it and
 				// the flag update cannot be split by an asynchronous abort. Cleanup then
 				// decrements only when the increment really happened.
-				Interlocked.Increment(ref gq);
+				Interlocked.Increment(ref _domainCount);
 				incremented = true;
 			}
-			qx(support);
+			InitializeLanguageSupportCore(support);
 		}
 		catch (Exception unloadException)
 		{
@@ -781,7 +751,7 @@ internal partial class NativeModule
 			{
 				CleanupAfterLoadFailure(support, unloadException);
 			}
-			ThrowModuleLoadException(GetHandleString((bw*)support), unloadException);
+			ThrowModuleLoadException(GetHandleString((gcroot*)support), unloadException);
 		}
 		catch
 		{
@@ -789,45 +759,45 @@ internal partial class NativeModule
 			{
 				CleanupAfterLoadFailure(support, null);
 			}
-			ThrowModuleLoadException(GetHandleString((bw*)support), null);
+			ThrowModuleLoadException(GetHandleString((gcroot*)support), null);
 		}
 	}
 
 	[SecuritySafeCritical]
-	internal unsafe static string GetHandleString(bw* holder)
+	internal unsafe static string GetHandleString(gcroot* holder)
 	{
 		// The first 8 bytes of the holder store a GCHandle as an integer. The holder must have
 		// gone through AllocateHandleString first.
 		IntPtr address = new IntPtr(*(long*)holder);
-		GCHandle gCHandle = (GCHandle)address;
-		return (string)gCHandle.Target;
+		GCHandle handle = (GCHandle)address;
+		return (string)handle.Target;
 	}
 
 	[SecurityCritical]
 	[DebuggerStepThrough]
-	internal unsafe static bw *SetHandleString(bw* holder, string t)
+	internal unsafe static gcroot *SetHandleString(gcroot* holder, string t)
 	{
 		IntPtr address = new IntPtr(*(long*)holder);
-		GCHandle gCHandle = (GCHandle)address;
-		gCHandle.Target = t;
+		GCHandle handle = (GCHandle)address;
+		handle.Target = t;
 		return holder;
 	}
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal unsafe static void FreeHandleString(bw* holder)
+	internal unsafe static void FreeHandleString(gcroot* holder)
 	{
 		IntPtr address = new IntPtr(*(long*)holder);
-		GCHandle gCHandle = (GCHandle)address;
+		GCHandle handle = (GCHandle)address;
 		// The handle is freed and the slot is zeroed, so the holder no longer names a freed
 		// handle.
-		gCHandle.Free();
+		handle.Free();
 		*(long *)holder = 0L;
 	}
 
 	[DebuggerStepThrough]
 	[SecuritySafeCritical]
-	internal unsafe static bw *AllocateHandleString(bw* holder)
+	internal unsafe static gcroot *AllocateHandleString(gcroot* holder)
 	{
 		// This allocates a normal GCHandle with no target, which SetHandleString fills in later.
 		IntPtr value = (IntPtr)GCHandle.Alloc(null);
@@ -853,9 +823,9 @@ internal partial class NativeModule
 	[SecurityCritical]
 	internal unsafe static void ResetLockObject(object value)
 	{
-		// The stored handle is cleared before rp receives the new object.
+		// The stored handle is cleared before SetLockObject receives the new object.
 		_lockHandle = null;
-		rp(value);
+		SetLockObject(value);
 	}
 
 	[SecurityCritical]
@@ -863,16 +833,7 @@ internal partial class NativeModule
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool HasLock()
 	{
-		int hasLock;
-		if (rq() == null)
-		{
-			hasLock = 0;
-		}
-		else
-		{
-			hasLock = 1;
-		}
-		return (byte)hasLock != 0;
+		return GetLockObject() != null;
 	}
 
 	[SecurityCritical]
@@ -893,12 +854,12 @@ internal partial class NativeModule
 	[SecurityCritical]
 	internal static void ReleaseLock()
 	{
-		// rr is called only when the last nested acquisition is released. Calls must pair with
-		// AcquireLock, or the count goes negative and rr is never reached.
+		// DisposeLockObject is called only when the last nested acquisition is released. Calls
+		// must pair with AcquireLock, or the count goes negative and it is never reached.
 		_lockCount--;
 		if (_lockCount == 0)
 		{
-			rr();
+			DisposeLockObject();
 		}
 	}
 
@@ -923,16 +884,17 @@ internal partial class NativeModule
 	internal unsafe static int _initatexit_m()
 	{
 		int result = 0;
-		if (TryAcquireLock() == true)
+		if (TryAcquireLock())
 		{
-			// 256 bytes hold 32 function-pointer slots of 8 bytes each, which matches hi = 32.
+			// 256 bytes hold 32 function-pointer slots of 8 bytes each, which matches
+			// __exit_list_size = 32.
 			// Begin equal to end marks an empty list.
 			IntPtr buffer = Marshal.AllocHGlobal(256);
 			// The list start is stored encoded and must go through DecodePointer before it is
 			// used.
-			hh = (delegate*<void>*)EncodePointer(buffer.ToPointer());
-			hl = hh;
-			hi = 32uL;
+			__onexitbegin_m = (delegate*<void>*)EncodePointer(buffer.ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size = 32uL;
 			result = 1;
 		}
 		return result;
@@ -944,7 +906,7 @@ internal partial class NativeModule
 	{
 		// Returns 1 even when the lock was not taken, in which case the list fields are left
 		// unchanged.
-		if (TryAcquireLock() == true)
+		if (TryAcquireLock())
 		{
 			IntPtr buffer = Marshal.AllocHGlobal(256);
 			// Same layout as _initatexit_m: 32 eight-byte slots in 256 bytes, with an empty list

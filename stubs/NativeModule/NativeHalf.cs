@@ -3,32 +3,32 @@ using System;
 
 unsafe partial class NativeModule
 {
-    static bool gp, gv, gs, gn;
-    static int gq, __scrt_native_dllmain_reason;
-    static delegate*<void>* hh, hl;
-    static ulong hi;
+    static bool _perProcessInitialized, _nativeInitialized, _nativeStartedByModule, _initializationFlag;
+    static int _domainCount, __scrt_native_dllmain_reason;
+    static delegate*<void>* __onexitbegin_m, __onexitend_m;
+    static ulong __exit_list_size;
     static __scrt_native_startup_state __scrt_current_native_startup_state;
 
-    static extern void jl(ac* p);
-    static extern void jn(y* p);
-    static extern void jp(z* p);
-    static extern void jr(ad* p);
-    static extern void jt(ab* p);
-    static extern void jw(aa* p);
-    static extern long mh(w* p);
-    static extern void oe(FFT.D* p);
-    static extern void of(FFT.D* p, bool i, double* a, double* b, double* c, double* d);
-    static extern void ok(FFTReal.D* p);
-    static extern void ol(FFTReal.D* p, double* a, double* b, double* c);
+    static extern void DestroyIosBase(ac* p);
+    static extern void DestroyLocale(locale* p);
+    static extern void DestroyFacet(facet* p);
+    static extern void DestroyLocaleId(locale_id* p);
+    static extern void DestroyCodecvtBase(ab* p);
+    static extern void DestroyFilePosition(fpos* p);
+    static extern long GetTicks(w* p);
+    static extern void DestroyFftImpl(FFT.D* p);
+    static extern void RunFftImpl(FFT.D* p, bool i, double* a, double* b, double* c, double* d);
+    static extern void DestroyFftRealImpl(FFTReal.D* p);
+    static extern void RunFftRealImpl(FFTReal.D* p, double* a, double* b, double* c);
     static extern void kiss_fft_stride(kiss_fft_state* s, kiss_fft_cpx* a, kiss_fft_cpx* b, int n);
-    static extern bool qf();
-    static extern bool qg();
-    static extern void qj();
-    static extern void qx(LanguageSupport* p);
-    static extern void ra();
-    static extern void rp(object o);
-    static extern object rq();
-    static extern void rr();
+    static extern bool HasPerProcess();
+    static extern bool HasNative();
+    static extern void InitializeDefaultDomainCore();
+    static extern void InitializeLanguageSupportCore(LanguageSupport* p);
+    static extern void UninitializeDefaultDomain();
+    static extern void SetLockObject(object o);
+    static extern object GetLockObject();
+    static extern void DisposeLockObject();
     static extern void _app_exit_callback();
     static extern void _exit_callback();
 }
@@ -42,23 +42,20 @@ struct _EXCEPTION_POINTERS { }
 struct LanguageSupport { }
 struct kiss_fft_state { }
 struct kiss_fft_cpx { }
-struct aa { }
+struct fpos { }
 struct ab { }
 struct ac { }
-struct ad { }
-struct af { }
-struct ag { }
-struct ah { }
+struct locale_id { }
 struct bf { }
 struct bh { }
 struct bk { }
 struct bl { }
-struct bw { }
+struct gcroot { }
 struct o { }
 struct q { }
 struct w { }
-struct y { }
-struct z { }
+struct locale { }
+struct facet { }
 
 struct FFT
 {
@@ -89,9 +86,10 @@ class ModuleUninitializer
     internal extern void AddHandler(EventHandler h);
 }
 
-namespace d { }
-
 namespace std
 {
     struct ios_base { }
+    struct ios { }
+    struct ostream { }
+    struct streambuf { }
 }
