@@ -53,7 +53,7 @@ namespace SonicSharp
 
             // The upper bound is 55 times 2^(83/12), which gives 84 semitone steps above 55 Hz at
             // 12 bins per octave.
-            kCq = new ManagedCQ(sampleRate, 55, 55 * Math.Pow(2, 6.916666666666666666666666666666), 12, 2, .5);
+            kCq = new ManagedCQ(sampleRate, 55, 55 * Math.Pow(2, 83.0 / 12), 12, 2, .5);
             FrequencyBins = new double[kCq.BinFrequencies.Length];
             Array.Copy(kCq.BinFrequencies, FrequencyBins, kCq.BinFrequencies.Length);
             Globals.CqtFreqScale = FrequencyBins;
@@ -293,7 +293,6 @@ namespace SonicSharp
         private double[][] cosV;
         private double[][] hamV;
         private ManagedCQ kCq;
-        private const double Pi2 = 6.2831853071795862;
 
         /// <summary>
         /// Each step shifts the register left by StepSize, appends new samples at the end, and

@@ -195,10 +195,10 @@ namespace SonicSharp
             double dt = 1.0 / srate;
             double[] erb1 = new double[numFilterChannels];
             // erb1 is the pole bandwidth per sample. The ERB (order 1 gives f/EarQ + minBW) is
-            // scaled by the constant, which acts as 2π times the gammatone bandwidth factor. For
-            // 1000 Hz at 44100 Hz: (108 + 24.7) Hz * 6.40 / 44100 ≈ 0.0193.
+            // scaled by 2π times the gammatone bandwidth factor 1.019. For 1000 Hz at 44100 Hz:
+            // (108 + 24.7) Hz * 6.40 / 44100 ≈ 0.0193.
             for (int n = 0; n < numFilterChannels; n++)
-                erb1[n] = 6.402565828015998
+                erb1[n] = 2 * Math.PI * 1.019
                           * Math.Pow(
                               (Math.Pow((freqList[n] / EarQ), (order))) + Math.Pow(minBW, (order)),
                               (1 / (order))) * dt;

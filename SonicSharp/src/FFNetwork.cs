@@ -336,7 +336,7 @@ namespace SonicSharp
 				
 					for (var i = 0; i < numhidden; i++)
 					{
-						sum = (MathNet.Numerics.LinearAlgebra.Vector<double>)inputs * in_hid_weights[i];
+						sum = inputs * in_hid_weights[i];
 						sum = Math.Tanh(sum);
 						outVal += sum * hid_out_weights[0][i];
 					}
@@ -347,7 +347,7 @@ namespace SonicSharp
 				{
 					for (var i = 0; i < numhidden; i++)
 					{
-						sum = (MathNet.Numerics.LinearAlgebra.Vector<double>)inputs * in_hid_weights[i];
+						sum = inputs * in_hid_weights[i];
 						sum = Act_Logistic(sum);
 						outVal += sum * hid_out_weights[0][i];
 					}

@@ -472,7 +472,7 @@ namespace SonicSharp
         {
             get
             {
-                return this.sampleRate / this.oscillators[0].initialPeriod / (double)this.startOscillator;
+                return this.sampleRate / this.oscillators[0].initialPeriod / this.startOscillator;
             }
         }
     }

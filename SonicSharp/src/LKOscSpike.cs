@@ -169,7 +169,7 @@ namespace SonicSharp
             }
             else if (sechIndex >= stSize)
             {
-                sechIndex = 100000;
+                sechIndex = stSize - 1;
             }
             double change = input * this.period * sechTable[sechIndex];
 

@@ -157,7 +157,7 @@ namespace SonicSharp
             var p = obj as NetNote;
             // Uses the null-conditional operator so that a null or non-NetNote argument gives
             // false instead of throwing.
-            return !(NoteNumber != p?.NoteNumber);
+            return NoteNumber == p?.NoteNumber;
         }
         #endregion
         #region ICloneable implementation

@@ -137,14 +137,10 @@ namespace SonicSharp
             lmsNetworks.Add(new LmsMaxNetwork());
             lmsNetworks.Add(new LmsMaxNetwork());
             string networkNames = Path.Combine(networkFullPath, "w.net");
-            string s = networkNames;
-            lmsNetworks[0].load_network(s + "RG");
-            s = networkNames;
-            lmsNetworks[1].load_network(s + "R");
-            s = networkNames;
-            lmsNetworks[2].load_network(s + "A");
-            s = networkNames;
-            lmsNetworks[3].load_network(s + "F");
+            lmsNetworks[0].load_network(networkNames + "RG");
+            lmsNetworks[1].load_network(networkNames + "R");
+            lmsNetworks[2].load_network(networkNames + "A");
+            lmsNetworks[3].load_network(networkNames + "F");
             if (lmsNetworks[0].numinput == 0 || lmsNetworks[1].numinput == 0 || lmsNetworks[2].numinput == 0 ||
                 lmsNetworks[3].numinput == 0) {
                 throw new Exception("Some network files are missing. Please reinstall...");

@@ -349,9 +349,9 @@ namespace SonicSharp {
 			for (int i = 0; i < NumIntervals; i++) {
 				if (repcounter[i] == 1) {
 					for (int j = 0; j < stateAdd.Length; j++) {
-						stateAdd[j] += 0.09090909090909091 * state[i];
+						stateAdd[j] += 1.0 / 11 * state[i];
 					}
-					stateAdd[i] -= 0.09090909090909091 * state[i];
+					stateAdd[i] -= 1.0 / 11 * state[i];
 				}
 			}
 

@@ -373,7 +373,7 @@ namespace SonicSharp
                 }
                 // Key index 0 maps to MIDI note 21, so the 88 keys cover MIDI notes 21 to 108.
                 myMIDIEventCollection[0].Add(new NoteOnEvent(secToMidiTime(selectedNote.maxAmpDifTime, pulsesPerQuarterNote, microsecPerQuarterNote),
-                    1, selectedNote.NoteNumber + 21, (int) velocity,
+                    1, selectedNote.NoteNumber + 21, velocity,
                     (int) secToMidiTime(selectedNote.Length, pulsesPerQuarterNote, microsecPerQuarterNote)));
                 // The note-off is written as a NoteOn with velocity 0 at onset plus length.
                 myMIDIEventCollection[0].Add(new NoteOnEvent(secToMidiTime(selectedNote.maxAmpDifTime + selectedNote.Length, pulsesPerQuarterNote, microsecPerQuarterNote),
